@@ -103,8 +103,7 @@ internal static class SourceIndex
 		// Set before any return because it is an out parameter; it is only meaningful when true is
 		// returned.
 		category = Category.Woodcutting;
-		DestructibleType type = destructible.m_destructibleType;
-		if (type == DestructibleType.Tree)
+		if (destructible.m_destructibleType == DestructibleType.Tree)
 		{
 			return true;
 		}
