@@ -12,11 +12,9 @@ namespace ServersideResourceMultiplier;
 internal static class SourceIndex
 {
 	// How far a pile can land from the node it came out of. Generous values are safe because a wrong match
-	// needs a break within MatchWindowSeconds as well.
+	// needs a break within MatchWindowSeconds as well. These radii are compared squared against the distance
+	// between node and pile.
 	private const float DestructibleRadius = 8;
-	/// <summary>
-	/// These radii are compared squared against the distance between node and pile.
-	/// </summary>
 	private const float MineRockRadius = 30;
 	private const float TreeRadius = 12;
 	private const float LogMargin = 6;
